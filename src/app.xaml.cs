@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RadioPresets;
+
+public partial class App : Application
+{
+}
