@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 
@@ -270,13 +269,14 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Asks each source that the preset names. A failed request leaves what is shown and gives no track.</summary>
+    /// <summary>
+    /// Asks each source that the preset names. A failed request leaves what is shown and gives no
+    /// track; a failed artwork request leaves only the artwork shown.
+    /// </summary>
     private async Task<TrackMetadata?> ReadNowPlaying(Preset preset, CancellationToken token)
     {
         StationMetadata? station = null;
         TrackMetadata? track = null;
-        string? imageUrl;
-        ImageSource? image;
         try
         {
             if (preset.RovaStation is { } rovaStation && preset.RovaRegion is { } rovaRegion)
@@ -284,23 +284,36 @@ public partial class MainWindow : Window
             if (preset.IHeartStationCode is { } stationCode) station = await RadioMetadata.GetIHeartStation(stationCode, token);
             if (preset.IHeartTrackCode is { } trackCode) track = await RadioMetadata.GetIHeartTrack(trackCode, token);
             if (preset.MetadataUrl is { } metadataUrl) track = await RadioMetadata.GetStreamTrack(metadataUrl, preset.Url, token);
-            imageUrl = track?.Artwork ?? station?.Logo;
-            image = imageUrl == shownImage ? Artwork.Source : await RadioMetadata.GetImage(imageUrl, token);
         }
-        catch (Exception ex) when (ex is HttpRequestException or JsonException
-                                   || ex is TaskCanceledException && !token.IsCancellationRequested)
+        catch (Exception ex) when (RequestFailed(ex, token))
         {
             return null;
         }
         token.ThrowIfCancellationRequested();
         StationName.Text = station?.Name ?? preset.Name;
         TrackText.Text = track?.DisplayText ?? "";
-        shownImage = imageUrl;
-        Artwork.Source = image;
-        Tuner.ArtworkWidth = image is null ? 0 : Artwork.Width;
-        PlaceMetadata();
+        var imageUrl = track?.Artwork ?? station?.Logo;
+        if (imageUrl != shownImage)
+        {
+            try
+            {
+                var image = await RadioMetadata.GetImage(imageUrl, token);
+                token.ThrowIfCancellationRequested();
+                shownImage = imageUrl;
+                Artwork.Source = image;
+                Tuner.ArtworkWidth = image is null ? 0 : Artwork.Width;
+                PlaceMetadata();
+            }
+            catch (Exception ex) when (RequestFailed(ex, token))
+            {
+            }
+        }
         return track;
     }
+
+    /// <summary>An HTTP error, a body that is not JSON, or a timeout rather than the token's cancellation.</summary>
+    private static bool RequestFailed(Exception ex, CancellationToken token) =>
+        ex is HttpRequestException or JsonException || ex is TaskCanceledException && !token.IsCancellationRequested;
 
     private void Recordings_Click(object sender, RoutedEventArgs e)
     {
