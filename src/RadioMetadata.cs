@@ -193,7 +193,7 @@ internal static class RadioMetadata
     /// Anything that is not an http(s) address yields null without a request.
     /// </summary>
     internal static async Task<BitmapSource?> GetImage(string? path, CancellationToken token) =>
-        IsHttpUrl(path) ? WindowsMedia.DecodeCenteredSquare(await ContainerFiles.DownloadBytes(path!, token).ConfigureAwait(false)) : null;
+        IsHttpUrl(path) ? WindowsMedia.DecodeCenteredSquare(await Client.GetByteArrayAsync(path!, token).ConfigureAwait(false)) : null;
 
     private static async Task<JsonDocument?> GetJson(string url, CancellationToken token)
     {
