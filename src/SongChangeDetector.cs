@@ -25,18 +25,18 @@ internal sealed class SongChangeDetector
             artist = null;
         }
 
-        // Despite the name, this is true when the title matches the previous one, ignoring case.
-        var titleChanged = string.Equals(title, lastTitle, StringComparison.OrdinalIgnoreCase);
+        // True when the title matches the previous one, ignoring case.
+        var sameTitle = string.Equals(title, lastTitle, StringComparison.OrdinalIgnoreCase);
         // The first title never counts as a change. An artist difference counts only when both
         // readings carry an artist.
         var songChanged = lastTitle is not null
-            && (!titleChanged
+            && (!sameTitle
                 || (lastArtist is not null && artist is not null
                     && !string.Equals(artist, lastArtist, StringComparison.OrdinalIgnoreCase)));
 
         lastTitle = title;
         // A repeat of the same title with no artist keeps the stored artist.
-        if (!titleChanged || artist is not null)
+        if (!sameTitle || artist is not null)
         {
             lastArtist = artist;
         }
