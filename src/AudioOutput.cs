@@ -1,4 +1,4 @@
 namespace RadioPresets;
 
 /// <summary>A selectable Windows playback endpoint.</summary>
-internal sealed record AudioOutput(string Id, string Name);
+internal sealed record AudioOutput(string? Id, string Name);
